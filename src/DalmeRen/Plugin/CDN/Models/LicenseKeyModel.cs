@@ -1,0 +1,15 @@
+using Nop.Web.Framework.Mvc.ModelBinding;
+using Nop.Web.Framework.Models;
+
+namespace DalmeRen.Plugin.CDN.Models
+{
+    public class LicenseKeyModel
+    {
+
+        [NopResourceDisplayName("DalmeRen.Plugin.CDN.Field.LicKey")]
+        public string LicKey
+        {
+            get; set;
+        }
+    }
+}
