@@ -17,6 +17,7 @@ using Nop.Services.Logging;
 using Nop.Services.Seo;
 using Nop.Web.Framework.UI;
 using DalmeRen.Plugin.CDN.UI;
+using DalmeRen.Plugin.CDN.Infrastructure.Cache;
 
 namespace DalmeRen.Plugin.CDN
 {
@@ -26,6 +27,11 @@ namespace DalmeRen.Plugin.CDN
     public class CDNPageHeadBuilder : PageHeadBuilder
     {
         #region Fields
+
+        private const string JS_SCRIPT_FORMAT_STRING = "<script type=\"text/javascript\" src=\"{0}\"></script>";
+        private const string JS_CDN_SCRIPT_FORMAT_STRING = "<script type=\"text/javascript\" src=\"{0}\"></script>";
+        private const string JS_BUNDLE_SCRIPT_FORMAT_STRING = "<script type=\"text/javascript\" src=\"{0}\" {1}></script>";
+        private const string CSS_REFERENCE_FORMAT_STRING = "<link href=\"{0}\" rel=\"stylesheet\" type=\"text/css\" {1} />";
 
         /// <summary>
         /// One lock is shared by all builder instances, which serializes bundle registration and
@@ -89,7 +95,7 @@ namespace DalmeRen.Plugin.CDN
 
             // The chosen domain is cached under one fixed key. The connection check and the random
             // pick run only when the cache is filled, and later calls reuse that same domain.
-            string ret = _cacheManager.Get(CacheKeys.CDN_CSS_DomainName_Key1, () =>
+            string ret = _cacheManager.Get(ModelCacheEventConsumer.GETDOMAINCSS_ALL_KEY, () =>
             {
                 try
                 {
@@ -160,7 +166,7 @@ namespace DalmeRen.Plugin.CDN
 
             // This mirrors the CSS lookup but reads the script domain list and caches under its
             // own key.
-            string ret = _cacheManager.Get(CacheKeys.CDN_JS_DomainName_Key2, () =>
+            string ret = _cacheManager.Get(ModelCacheEventConsumer.GETDOMAINJS_ALL_KEY, () =>
             {
                 try
                 {
@@ -589,7 +595,7 @@ namespace DalmeRen.Plugin.CDN
 
         public override string GenerateCssFiles(IUrlHelper urlHelper, ResourceLocation location, bool? bundleFiles = null)
         {
-            return _cacheManager.Get(CacheKeys.CDN_GENERATE_CSS, () =>
+            return _cacheManager.Get(ModelCacheEventConsumer.GenerateCSS_ALL_KEY, () =>
             {
                 string[] virtualPaths;
                 string[] referencePaths;

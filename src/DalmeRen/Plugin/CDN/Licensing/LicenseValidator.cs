@@ -2,12 +2,8 @@ using System.Collections.Generic;
 using System.Text;
 using Microsoft.AspNetCore.Http;
 using Nop.Services.Security;
-using Nop.Services.Messages;
-using Nop.Core.Domain.Messages;
 using Nop.Services.Stores;
 using Nop.Services.Logging;
-using Nop.Core.Domain.Security;
-using Nop.Core.Domain.Tax;
 using Nop.Web.Framework.Mvc.Routing;
 using Nop.Services;
 using System;
@@ -17,13 +13,10 @@ using System.IO;
 using System.Web;
 using Nop.Core;
 using Nop.Core.Infrastructure;
-using Nop.Core.Domain.Common;
 using Nop.Services.Localization;
 using Nop.Web.Framework.UI;
 using System.Security.Cryptography;
 using System.Runtime.Caching;
-using Nop.Web.Framework.Events;
-using Nop.Core.Events;
 
 namespace DalmeRen.Plugin.CDN.Licensing
 {

@@ -1,5 +1,4 @@
 using Nop.Web.Framework.Mvc.ModelBinding;
-using Nop.Web.Framework.Models;
 
 namespace DalmeRen.Plugin.CDN.Models
 {

@@ -16,9 +16,7 @@ using Nop.Core.Caching;
 using Nop.Core;
 using Microsoft.AspNetCore.Hosting;
 using ImageResizer;
-using Nop.Services.Catalog;
 using Nop.Services.Media;
-using Nop.Web.Framework.Models.Extensions;
 
 namespace DalmeRen.Plugin.CDN.Services
 {

@@ -1,0 +1,1 @@
+/* analytics.js */ var analytics = true;

@@ -1,0 +1,1 @@
+/* cart.js */ var cart = [];

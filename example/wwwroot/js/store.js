@@ -1,0 +1,1 @@
+/* store.js */ var store = { name: 'Example store' };
