@@ -156,12 +156,12 @@ namespace DalmeRen.Plugin.CDN.Services
                         {
                             // For example, 0000042_100 goes into the subfolder 000.
                             var multipleThumbDirectoryName = fileNameWithoutExtension.Substring(0, 3);
-                            imageUrl = GetStoreUrl() + "/images/" + multipleThumbDirectoryName + "/" + thumbFileName;
+                            imageUrl = GetStoreUrl() + "/images/thumbs/" + multipleThumbDirectoryName + "/" + thumbFileName;
                         }
                     }
                     else
                     {
-                        imageUrl = GetStoreUrl() + "/images/" + thumbFileName;
+                        imageUrl = GetStoreUrl() + "/images/thumbs/" + thumbFileName;
                     }
                 }
                 else
@@ -206,11 +206,11 @@ namespace DalmeRen.Plugin.CDN.Services
             if (targetSize == 0)
             {
                 // The Id is padded to seven digits, so Id 42 with SEO name red-shirt gives
-                // 0000042_red-shirt followed by lastPart.
+                // 0000042_red-shirt, a dot and lastPart.
                 if (string.IsNullOrEmpty(seoFileName))
-                    pictureFileName = string.Format("{0}{1}", picture.Id.ToString("0000000"), lastPart);
+                    pictureFileName = string.Format("{0}.{1}", picture.Id.ToString("0000000"), lastPart);
                 else
-                    pictureFileName = string.Format("{0}_{1}{2}", picture.Id.ToString("0000000"), seoFileName, lastPart);
+                    pictureFileName = string.Format("{0}_{1}.{2}", picture.Id.ToString("0000000"), seoFileName, lastPart);
 
                 url = pictureFileName;
 
@@ -225,9 +225,9 @@ namespace DalmeRen.Plugin.CDN.Services
             else
             {
                 if (string.IsNullOrEmpty(seoFileName))
-                    pictureFileName = string.Format("{0}_{1}{2}", picture.Id.ToString("0000000"), targetSize, lastPart);
+                    pictureFileName = string.Format("{0}_{1}.{2}", picture.Id.ToString("0000000"), targetSize, lastPart);
                 else
-                    pictureFileName = string.Format("{0}_{1}_{2}{3}", picture.Id.ToString("0000000"), seoFileName, targetSize, lastPart);
+                    pictureFileName = string.Format("{0}_{1}_{2}.{3}", picture.Id.ToString("0000000"), seoFileName, targetSize, lastPart);
 
                 url = pictureFileName;
 
@@ -280,7 +280,7 @@ namespace DalmeRen.Plugin.CDN.Services
              }
 
             // A null store URL concatenates as an empty string, which gives a host-relative
-            // /images/ path.
+            // /images/thumbs/ path.
             if (_cdnPluginSettings.Enable && _cdnPluginSettings.EnableImages)
             {
                 if (_mediaSettings.MultipleThumbDirectories)
@@ -290,12 +290,12 @@ namespace DalmeRen.Plugin.CDN.Services
                     if (fileNameWithoutExtension != null && fileNameWithoutExtension.Length > 3)
                     {
                         var multipleThumbDirectoryName = fileNameWithoutExtension.Substring(0, 3);
-                        imageUrl = GetStoreUrl() + "/images/" + multipleThumbDirectoryName + "/" + url;
+                        imageUrl = GetStoreUrl() + "/images/thumbs/" + multipleThumbDirectoryName + "/" + url;
                     }
                 }
                 else
                 {
-                    imageUrl = GetStoreUrl() + "/images/" + url;
+                    imageUrl = GetStoreUrl() + "/images/thumbs/" + url;
                 }
             }
             else
