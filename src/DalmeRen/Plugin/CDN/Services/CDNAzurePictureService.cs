@@ -134,7 +134,7 @@ namespace DalmeRen.Plugin.CDN.Services
         {
             // The picture id is zero-padded to seven digits to match the names built in
             // GetPictureUrl; id 42 gives "0000042".
-            string searchMask = string.Format("{0}_0.{1}", picture.Id.ToString("0000000"), picture.ToString().ToLower());
+            string searchMask = picture.Id.ToString("0000000");
 
 
             // Blobs are listed by name prefix in a flat listing, and each match is treated as a
@@ -205,11 +205,11 @@ namespace DalmeRen.Plugin.CDN.Services
             {
                 if (_CDNPluginSettings.Enable && _CDNPluginSettings.EnableImages)
                 {
-                    webpath = GetCurrentCDNDomainName() + "images/thumbs/" + defaultImageFileName;
+                    webpath = GetCurrentCDNDomainName() + "/images/" + defaultImageFileName;
                 }
                 else
                 {
-                    webpath = _webHelper.GetStoreLocation(null) + "images/thumbs/" + defaultImageFileName;
+                    webpath = _webHelper.GetStoreLocation(null) + "images/" + defaultImageFileName;
                 }
 
                 url = webpath;
