@@ -445,15 +445,15 @@ namespace DalmeRen.Plugin.CDN
                     {
                         // This strips the request's PathBase. With PathBase "/shop", "~/js/a.js"
                         // becomes "/shop/js/a.js", the remainder is "/js/a.js", and the file path
-                        // is "js/a.js" relative to the content root.
+                        // is "js/a.js" relative to the web root, where the bundle's config file is.
                         var contentPath = new PathString(urlHelper.Content(jsFile));
                         PathString remainingPath;
                         contentPath.StartsWithSegments(urlHelper.ActionContext.HttpContext.Request.PathBase, out remainingPath);
                         var filePath = remainingPath.Value.TrimStart('/');
 
-                        // A file not found under the content root is taken from the
+                        // A file not found under the web root is taken from the
                         // content\scripts folder instead.
-                        if (!File.Exists(Path.Combine(_hostingEnvironment.ContentRootPath, filePath.Replace('/', '\\'))))
+                        if (!File.Exists(Path.Combine(_hostingEnvironment.WebRootPath, filePath.Replace('/', '\\'))))
                         {
                             filePath = string.Format(@"\content\scripts\{0}", filePath);
                         }
