@@ -353,7 +353,9 @@ namespace DalmeRen.Plugin.CDN.Services
                                 // Binaries that System.Drawing cannot read throw
                                 // ArgumentException; that is logged and the caller gets an empty
                                 // string instead of an error.
-                                sourceBitmap = new Bitmap(imageOriginal);
+                                var bitmap = new Bitmap(imageOriginal);
+                                // Mono's System.Drawing reads the data at first use, so an unreadable picture throws here.
+                                sourceBitmap = bitmap.Size.IsEmpty ? null : bitmap;
                             }
                             catch (ArgumentException exc)
                             {

@@ -243,7 +243,9 @@ namespace DalmeRen.Plugin.CDN.Services
                         Bitmap image = null;
                         try
                         {
-                            image = new Bitmap(stream);
+                            var bitmap = new Bitmap(stream);
+                            // Mono's System.Drawing reads the data at first use, so an unreadable picture throws here.
+                            image = bitmap.Size.IsEmpty ? null : bitmap;
                         }
                         catch (ArgumentException exc)
                         {
