@@ -1,1 +1,1 @@
-/* jquery stand-in for the example store */ var jQuery = {};
+/* jquery.js */ var jQuery = {};
