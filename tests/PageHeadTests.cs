@@ -20,15 +20,6 @@ namespace Tests
     /// <summary>Scripts and stylesheets on the CDN domains, with the settings saved through Configure.</summary>
     public class PageHeadTests
     {
-        private static Site Configured(Dictionary<string, string> config, params string[] form)
-        {
-            var site = new Site(installed: true, config: config);
-            site.Post("/Admin/CDN/Configure", form);
-            return site;
-        }
-
-        private static Site Configured(params string[] form) => Configured(null, form);
-
         private static string[] Sources(string page, string attribute = "src")
             => Regex.Matches(page, attribute + "=\"([^\"]+)\"").Cast<Match>().Select(m => m.Groups[1].Value).Where(s => !s.Contains("/images/")).ToArray();
 
@@ -49,7 +40,7 @@ namespace Tests
         [Fact]
         public void Scripts_not_bundled_get_a_tag_each_on_the_js_domain_or_locally()
         {
-            using (var site = Configured("Enable", "true", "EnableJs", "true", "JsDomainNames", "http://js.example.com:8080/"))
+            using (var site = Site.Configured("Enable", "true", "EnableJs", "true", "JsDomainNames", "http://js.example.com:8080/"))
             {
                 Assert.Equal(new[] { "//js.example.com:8080/js/jquery.js", "//js.example.com:8080/js/store.js", "//js.example.com:8080/js/cart.js", "//js.example.com:8080/js/analytics.js" }, Sources(site.GetString("/")));
                 site.Post("/Admin/CDN/Configure", "Enable", "true", "JsDomainNames", "http://js.example.com:8080/");
@@ -60,7 +51,7 @@ namespace Tests
         [Fact]
         public void Bundled_scripts_come_from_one_file_holding_them_in_order_with_the_excluded_one_after()
         {
-            using (var site = Configured("Enable", "true", "EnableJs", "true", "JsDomainNames", "http://js.example.com/"))
+            using (var site = Site.Configured("Enable", "true", "EnableJs", "true", "JsDomainNames", "http://js.example.com/"))
             {
                 site.Get<ISettingService>().SaveSetting(new SeoSettings { EnableJsBundling = true });
                 var sources = Sources(site.GetString("/"));
@@ -81,7 +72,7 @@ namespace Tests
         [Fact]
         public void Stylesheets_get_a_link_each_on_the_css_domain_or_locally()
         {
-            using (var site = Configured("Enable", "true", "EnableCss", "true", "CssDomainNames", "http://css.example.com/"))
+            using (var site = Site.Configured("Enable", "true", "EnableCss", "true", "CssDomainNames", "http://css.example.com/"))
             {
                 Assert.Equal(new[] { "//css.example.com/css/reset.css", "//css.example.com/css/styles.css" }, Sources(site.GetString("/"), "href").Where(s => s.EndsWith(".css")));
                 site.Post("/Admin/CDN/Configure", "Enable", "true", "EnableCss", "false", "CssDomainNames", "http://css.example.com/");
@@ -92,7 +83,7 @@ namespace Tests
         [Fact]
         public void The_js_domain_is_picked_at_random_from_the_list()
         {
-            using (var site = Configured("Enable", "true", "EnableJs", "true", "JsDomainNames", "http://a.example.com/,http://b.example.com/"))
+            using (var site = Site.Configured("Enable", "true", "EnableJs", "true", "JsDomainNames", "http://a.example.com/,http://b.example.com/"))
             {
                 var seen = new HashSet<string>();
                 for (var i = 0; i < 200 && seen.Count < 2; i++)
@@ -105,7 +96,7 @@ namespace Tests
         public void On_a_secure_request_the_domain_falls_back_to_the_secure_url_then_the_store_location_or_the_store_location_with_cdn_ssl_off()
         {
             var secureUrl = new Dictionary<string, string> { ["Stores:0:SecureUrl"] = "https://secure.example.com/" };
-            using (var site = Configured(secureUrl, "Enable", "true", "EnableJs", "true", "JsDomainNames", "http://js.example.com/"))
+            using (var site = Site.Configured(secureUrl, "Enable", "true", "EnableJs", "true", "JsDomainNames", "http://js.example.com/"))
             {
                 Assert.Equal("//js.example.com/js/jquery.js", SecureSources(site)[0]);
                 site.Post("/Admin/CDN/Configure", "Enable", "true", "EnableJs", "true");
@@ -113,7 +104,7 @@ namespace Tests
                 site.Post("/Admin/CDN/Configure", "Enable", "true", "EnableJs", "true", "CDNSSLDisable", "true", "JsDomainNames", "http://js.example.com/");
                 Assert.Equal("https://localhost//js/jquery.js", SecureSources(site)[0]);
             }
-            using (var site = Configured("Enable", "true", "EnableJs", "true"))
+            using (var site = Site.Configured("Enable", "true", "EnableJs", "true"))
             {
                 Assert.Equal("//localhost/js/jquery.js", SecureSources(site)[0]);
             }
@@ -122,7 +113,7 @@ namespace Tests
         [Fact]
         public void A_malformed_domain_is_logged_and_links_stay_root_relative()
         {
-            using (var site = Configured("Enable", "true", "EnableJs", "true", "JsDomainNames", "js.example.com"))
+            using (var site = Site.Configured("Enable", "true", "EnableJs", "true", "JsDomainNames", "js.example.com"))
             {
                 Assert.Equal("/js/jquery.js", Sources(site.GetString("/"))[0]);
                 Assert.NotEmpty(((Logger)site.Get<ILogger>()).Entries);
@@ -132,7 +123,7 @@ namespace Tests
         [Fact]
         public void Appended_parts_come_first_in_reverse_empty_parts_are_ignored_and_a_part_added_twice_stays_twice()
         {
-            using (var site = Configured())
+            using (var site = Site.Configured())
             {
                 var (builder, url) = Builder(site);
                 builder.AddScriptParts(ResourceLocation.Footer, "~/js/a.js", null, false, false);
@@ -149,7 +140,7 @@ namespace Tests
         public void The_optimization_bundle_is_registered_once_with_its_files_in_order()
         {
             var files = new[] { "~/js/store.js", "~/js/cart.js", "~/js/jquery.js" };
-            using (var site = Configured("Enable", "true", "EnableJs", "true", "JsDomainNames", "http://js.example.com/"))
+            using (var site = Site.Configured("Enable", "true", "EnableJs", "true", "JsDomainNames", "http://js.example.com/"))
             {
                 string[] tags = new string[2];
                 for (var i = 0; i < 2; i++)

@@ -19,13 +19,6 @@ namespace Tests
     /// <summary>Picture links on the CDN: thumbs on disk, and in Azure blob storage (Azurite on 127.0.0.1:10000).</summary>
     public class PictureTests
     {
-        private static Site Configured(Dictionary<string, string> config, params string[] form)
-        {
-            var site = new Site(installed: true, config: config);
-            site.Post("/Admin/CDN/Configure", form);
-            return site;
-        }
-
         private static readonly string[] ImagesOn = { "Enable", "true", "EnableImages", "true", "DomainNames", "http://localhost/" };
 
         private static byte[] Sample(Site site) => File.ReadAllBytes(Path.Combine(site.Root, "wwwroot", "images", "sample.jpg"));
@@ -35,7 +28,7 @@ namespace Tests
         [Fact]
         public void Picture_links_fetch_the_thumbs_written_once_and_a_new_picture_loses_its_old_thumbs()
         {
-            using (var site = Configured(null, ImagesOn))
+            using (var site = Site.Configured(ImagesOn))
             {
                 var pictures = site.Get<IPictureService>();
                 var picture = pictures.InsertPicture(Sample(site), "image/jpeg", "shoe");
@@ -66,7 +59,7 @@ namespace Tests
         [Fact]
         public void Without_the_cdn_links_are_the_hosts_thumb_urls_in_three_letter_folders_when_set()
         {
-            using (var site = Configured(null, "Enable", "true", "DomainNames", "http://localhost/"))
+            using (var site = Site.Configured("Enable", "true", "DomainNames", "http://localhost/"))
             {
                 site.Get<ISettingService>().SaveSetting(new MediaSettings { MultipleThumbDirectories = true });
                 var pictures = site.Get<IPictureService>("http://localhost/");
@@ -80,7 +73,7 @@ namespace Tests
         [Fact]
         public void An_unreadable_picture_is_logged_and_a_missing_one_gives_the_default_link_or_nothing()
         {
-            using (var site = Configured(null, ImagesOn))
+            using (var site = Site.Configured(ImagesOn))
             {
                 var pictures = site.Get<IPictureService>();
                 var broken = pictures.InsertPicture(new byte[] { 1, 2, 3 }, "image/jpeg", "broken");
@@ -95,7 +88,7 @@ namespace Tests
         [Fact]
         public void The_default_picture_is_linked_resized_by_type_and_absent_without_its_file()
         {
-            using (var site = Configured(null, ImagesOn))
+            using (var site = Site.Configured(ImagesOn))
             {
                 var pictures = site.Get<IPictureService>();
                 var images = Path.Combine(site.Root, "wwwroot", "images");
@@ -113,7 +106,7 @@ namespace Tests
         [Fact]
         public void Image_domains_follow_the_connection_and_a_malformed_one_is_logged()
         {
-            using (var site = Configured(null, "Enable", "true", "EnableImages", "true", "DomainNames", "http://img.example.com/"))
+            using (var site = Site.Configured("Enable", "true", "EnableImages", "true", "DomainNames", "http://img.example.com/"))
             {
                 var picture = site.Get<IPictureService>().InsertPicture(Sample(site), "image/jpeg", "shoe");
                 Assert.Equal("http://img.example.com//images/thumbs/0000001_shoe.jpeg", site.Get<IPictureService>("https://localhost/").GetPictureUrl(picture));
@@ -137,7 +130,7 @@ namespace Tests
         {
             var name = "thumbs" + Guid.NewGuid().ToString("N");
             var container = CloudStorageAccount.DevelopmentStorageAccount.CreateCloudBlobClient().GetContainerReference(name);
-            using (var site = Configured(Azure(name), "Enable", "true", "EnableImages", "true", "IsAzureBlobStorageAsAnOrigin", "true", "DomainNames", "http://img.example.com/"))
+            using (var site = Site.Configured(Azure(name), "Enable", "true", "EnableImages", "true", "IsAzureBlobStorageAsAnOrigin", "true", "DomainNames", "http://img.example.com/"))
             {
                 var pictures = site.Get<IPictureService>();
                 Assert.IsType<CDNAzurePictureService>(pictures);

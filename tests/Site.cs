@@ -36,6 +36,16 @@ namespace Tests
             Client = Server.CreateClient();
         }
 
+        /// <summary>The plug-in installed, with its settings saved through the Configure page.</summary>
+        public static Site Configured(Dictionary<string, string> config, params string[] form)
+        {
+            var site = new Site(installed: true, config: config);
+            site.Post("/Admin/CDN/Configure", form);
+            return site;
+        }
+
+        public static Site Configured(params string[] form) => Configured(null, form);
+
         private static string CopySite()
         {
             var source = Path.Combine(AppContext.BaseDirectory, "site");
