@@ -45,7 +45,6 @@ namespace Example
             var config = new NopConfig();
             _configuration.GetSection("Nop").Bind(config);
             services.AddSingleton(config);
-            services.AddSingleton(_typeFinder);
 
             var builder = new ContainerBuilder();
             builder.Populate(services);

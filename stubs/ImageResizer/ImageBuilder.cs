@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace ImageResizer
 {
-    public enum ScaleMode { DownscaleOnly, UpscaleOnly, Both }
+    public enum ScaleMode { Both }
 
     public class ResizeSettings
     {
@@ -26,20 +26,13 @@ namespace ImageResizer
         public void Build(object source, Stream dest, ResizeSettings settings)
         {
             var image = (Image)source;
-            int width = settings.Width, height = settings.Height;
-            bool larger = width > image.Width || height > image.Height;
-            if ((settings.Scale == ScaleMode.DownscaleOnly && larger) || (settings.Scale == ScaleMode.UpscaleOnly && !larger))
-            {
-                width = image.Width;
-                height = image.Height;
-            }
-            using (var result = new Bitmap(width, height))
+            using (var result = new Bitmap(settings.Width, settings.Height))
             {
                 using (var graphics = Graphics.FromImage(result))
                 {
                     graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                     graphics.Clear(Color.White);
-                    graphics.DrawImage(image, 0, 0, width, height);
+                    graphics.DrawImage(image, 0, 0, settings.Width, settings.Height);
                 }
                 var jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
                 var parameters = new EncoderParameters(1);

@@ -94,7 +94,7 @@ namespace Nop.Core
     /// <summary>One signed-in customer: the store's administrator unless set otherwise.</summary>
     public class WorkContext : IWorkContext
     {
-        public Customer CurrentCustomer { get; set; } = new Customer { Id = 1, Email = "admin@example.com", PermissionSystemNames = { "ManagePlugins" } };
+        public Customer CurrentCustomer { get; set; } = new Customer { Id = 1, PermissionSystemNames = { "ManagePlugins" } };
     }
 }
 
@@ -113,7 +113,6 @@ namespace Nop.Core.Domain.Customers
 {
     public class Customer : BaseEntity
     {
-        public string Email { get; set; }
         public List<string> PermissionSystemNames { get; } = new List<string>();
         /// <summary>The store whose settings the admin pages edit (0: all stores).</summary>
         public int AdminAreaStoreScopeConfiguration { get; set; }
@@ -224,7 +223,6 @@ namespace Nop.Core.Data
         T GetById(object id);
         void Insert(T entity);
         void Update(T entity);
-        IQueryable<T> Table { get; }
     }
 
     /// <summary>Keeps entities in memory, numbering new ones.</summary>
@@ -242,8 +240,6 @@ namespace Nop.Core.Data
         }
 
         public void Update(T entity) => _entities[entity.Id] = entity;
-
-        public IQueryable<T> Table => _entities.Values.AsQueryable();
     }
 }
 

@@ -174,13 +174,12 @@ namespace Nop.Services.Security
 {
     public class PermissionRecord
     {
-        public string Name { get; set; }
         public string SystemName { get; set; }
     }
 
     public static class StandardPermissionProvider
     {
-        public static readonly PermissionRecord ManagePlugins = new PermissionRecord { Name = "Admin area. Manage Plugins", SystemName = "ManagePlugins" };
+        public static readonly PermissionRecord ManagePlugins = new PermissionRecord { SystemName = "ManagePlugins" };
     }
 
     public interface IPermissionService
