@@ -137,26 +137,27 @@ namespace Nop.Services.Localization
     public class LocalizationService : ILocalizationService
     {
         private readonly JsonFileStore _store;
+        private Dictionary<string, string> _values;
 
         public LocalizationService(IHostingEnvironment hostingEnvironment)
         {
             _store = new JsonFileStore(hostingEnvironment, "LocaleStringResources.json");
         }
 
-        public string GetResource(string resourceKey) => _store.Load().TryGetValue(resourceKey.ToLowerInvariant(), out var value) ? value : resourceKey;
+        private Dictionary<string, string> Values => _values ?? (_values = _store.Load());
+
+        public string GetResource(string resourceKey) => Values.TryGetValue(resourceKey.ToLowerInvariant(), out var value) ? value : resourceKey;
 
         public void InsertOrUpdateResource(string resourceName, string resourceValue)
         {
-            var values = _store.Load();
-            values[resourceName.ToLowerInvariant()] = resourceValue;
-            _store.Save(values);
+            Values[resourceName.ToLowerInvariant()] = resourceValue;
+            _store.Save(Values);
         }
 
         public void DeleteResource(string resourceName)
         {
-            var values = _store.Load();
-            values.Remove(resourceName.ToLowerInvariant());
-            _store.Save(values);
+            Values.Remove(resourceName.ToLowerInvariant());
+            _store.Save(Values);
         }
     }
 
