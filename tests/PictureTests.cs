@@ -19,7 +19,7 @@ namespace Tests
     /// <summary>Picture links on the CDN: thumbs on disk, and in Azure blob storage (Azurite on 127.0.0.1:10000).</summary>
     public class PictureTests
     {
-        private static readonly string[] ImagesOn = { "Enable", "true", "EnableImages", "true", "DomainNames", "http://localhost/" };
+        private static readonly string[] ImagesOn = { "Enable", "true", "EnableImages", "true", "DomainNames", "http://localhost" };
 
         private static byte[] Sample(Site site) => File.ReadAllBytes(Path.Combine(site.Root, "wwwroot", "images", "sample.jpg"));
 
@@ -35,13 +35,13 @@ namespace Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(Thumb(site, "x")));
                 File.WriteAllText(Thumb(site, "0000001_old_100.jpeg"), "stale");
 
-                Assert.Equal("http://localhost//images/thumbs/0000001_shoe.jpeg", pictures.GetPictureUrl(picture));
+                Assert.Equal("http://localhost/images/thumbs/0000001_shoe.jpeg", pictures.GetPictureUrl(picture));
                 Assert.False(File.Exists(Thumb(site, "0000001_old_100.jpeg")));
                 Assert.False(site.Get<IRepository<Picture>>().GetById(1).IsNew);
                 Assert.Equal(Sample(site), File.ReadAllBytes(Thumb(site, "0000001_shoe.jpeg")));
 
                 var url = pictures.GetPictureUrl(picture, 100);
-                Assert.Equal("http://localhost//images/thumbs/0000001_shoe_100.jpeg", url);
+                Assert.Equal("http://localhost/images/thumbs/0000001_shoe_100.jpeg", url);
                 var written = File.GetLastWriteTimeUtc(Thumb(site, "0000001_shoe_100.jpeg"));
                 pictures.GetPictureUrl(picture, 100);
                 Assert.Equal(written, File.GetLastWriteTimeUtc(Thumb(site, "0000001_shoe_100.jpeg")));
@@ -93,8 +93,8 @@ namespace Tests
                 var pictures = site.Get<IPictureService>();
                 var images = Path.Combine(site.Root, "wwwroot", "images");
                 Assert.Equal("http://localhost/images/default-image.png", pictures.GetDefaultPictureUrl());
-                Assert.Equal("http://localhost//images/thumbs/default-image_50.png", pictures.GetDefaultPictureUrl(50));
-                Assert.NotEmpty(site.Client.GetByteArrayAsync("http://localhost//images/thumbs/default-image_50.png").Result);
+                Assert.Equal("http://localhost/images/thumbs/default-image_50.png", pictures.GetDefaultPictureUrl(50));
+                Assert.NotEmpty(site.Client.GetByteArrayAsync("http://localhost/images/thumbs/default-image_50.png").Result);
 
                 File.Copy(Path.Combine(images, "sample.jpg"), Path.Combine(images, "default-avatar.jpg"));
                 Assert.Equal("http://localhost/images/default-avatar.jpg", pictures.GetDefaultPictureUrl(0, PictureType.Avatar));

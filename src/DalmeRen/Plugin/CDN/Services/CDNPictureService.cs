@@ -108,7 +108,7 @@ namespace DalmeRen.Plugin.CDN.Services
                 imageUrl = string.Empty;
 
                 if (_cdnPluginSettings.Enable && _cdnPluginSettings.EnableImages)
-                    imageUrl = GetStoreUrl() + "images/" + defaultImageFileName;
+                    imageUrl = GetStoreUrl() + "/images/" + defaultImageFileName;
                 else
                     imageUrl = _webHelper.GetStoreLocation() + "images/" + defaultImageFileName;
 
