@@ -354,8 +354,10 @@ namespace DalmeRen.Plugin.CDN.Services
                                 // ArgumentException; that is logged and the caller gets an empty
                                 // string instead of an error.
                                 var bitmap = new Bitmap(imageOriginal);
-                                // Mono's System.Drawing reads the data at first use, so an unreadable picture throws here.
-                                sourceBitmap = bitmap.Size.IsEmpty ? null : bitmap;
+                                // Mono's System.Drawing reads the data at first use, so an
+                                // unreadable picture throws here.
+                                _ = bitmap.Size;
+                                sourceBitmap = bitmap;
                             }
                             catch (ArgumentException exc)
                             {

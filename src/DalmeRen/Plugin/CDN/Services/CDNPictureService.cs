@@ -244,8 +244,10 @@ namespace DalmeRen.Plugin.CDN.Services
                         try
                         {
                             var bitmap = new Bitmap(stream);
-                            // Mono's System.Drawing reads the data at first use, so an unreadable picture throws here.
-                            image = bitmap.Size.IsEmpty ? null : bitmap;
+                            // Mono's System.Drawing reads the data at first use, so an unreadable
+                            // picture throws here.
+                            _ = bitmap.Size;
+                            image = bitmap;
                         }
                         catch (ArgumentException exc)
                         {
