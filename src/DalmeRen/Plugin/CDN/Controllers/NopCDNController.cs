@@ -156,7 +156,7 @@ namespace DalmeRen.Plugin.CDN.Controllers
         {
             LicenseKeyModel licenseKeyModel = new LicenseKeyModel();
             licenseKeyModel.LicKey = this._cdnPluginSettings.LicenseKey;
-            return View("~/Plugins/DalmeRen.CDN/Views/Admin/NopCDN/LicenseKey.cshtml");
+            return View("~/Plugins/DalmeRen.CDN/Views/Admin/NopCDN/LicenseKey.cshtml", licenseKeyModel);
         }
 
         [HttpPost]
