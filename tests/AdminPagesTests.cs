@@ -68,7 +68,7 @@ namespace Tests
         [Fact]
         public void With_a_store_scope_a_ticked_override_saves_the_stores_value_and_an_unticked_one_deletes_it()
         {
-            var secondStore = new Dictionary<string, string> { ["Stores:1:Id"] = "2", ["Stores:1:Name"] = "Second", ["Stores:1:Url"] = "http://second.example.com/" };
+            var secondStore = new Dictionary<string, string> { ["Stores:1:Id"] = "2", ["Stores:1:Url"] = "http://second.example.com/" };
             using (var site = new Site(installed: true, config: secondStore))
             {
                 var customer = site.Get<IWorkContext>().CurrentCustomer;

@@ -102,7 +102,6 @@ namespace Nop.Core.Domain.Stores
 {
     public class Store : BaseEntity
     {
-        public string Name { get; set; }
         public string Url { get; set; }
         public bool SslEnabled { get; set; }
         public string SecureUrl { get; set; }
@@ -146,8 +145,6 @@ namespace Nop.Core.Domain.Catalog
 {
     public class ProductPicture : BaseEntity
     {
-        public int ProductId { get; set; }
-        public int PictureId { get; set; }
     }
 }
 

@@ -97,16 +97,14 @@ namespace Nop.Core.Plugins
         public virtual void Uninstall() => PluginManager.MarkPluginAsInstalled(PluginDescriptor.SystemName, false);
     }
 
-    public enum LoadPluginsMode { All, InstalledOnly, NotInstalledOnly }
+    public enum LoadPluginsMode { All, InstalledOnly }
 
     /// <summary>A plug-in as its Description.txt tells it.</summary>
     public class PluginDescriptor
     {
-        public string Group { get; set; }
         public string FriendlyName { get; set; }
         public string SystemName { get; set; }
         public string Version { get; set; }
-        public string SupportedVersions { get; set; }
         public string FileName { get; set; }
         public bool Installed { get; set; }
         public Type PluginType { get; set; }
@@ -143,8 +141,8 @@ namespace Nop.Core.Plugins
                 string Value(string key) => values.TryGetValue(key, out var v) ? v : null;
                 var descriptor = new PluginDescriptor
                 {
-                    Group = Value("Group"), FriendlyName = Value("FriendlyName"), SystemName = Value("SystemName"),
-                    Version = Value("Version"), SupportedVersions = Value("SupportedVersions"), FileName = Value("FileName")
+                    FriendlyName = Value("FriendlyName"), SystemName = Value("SystemName"),
+                    Version = Value("Version"), FileName = Value("FileName")
                 };
                 descriptor.Installed = installed.Contains(descriptor.SystemName);
                 var assemblyName = Path.GetFileNameWithoutExtension(descriptor.FileName);
@@ -177,7 +175,7 @@ namespace Nop.Core.Plugins
     public class PluginFinder : IPluginFinder
     {
         public IEnumerable<PluginDescriptor> GetPluginDescriptors(LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly)
-            => PluginManager.ReferencedPlugins.Where(p => loadMode == LoadPluginsMode.All || p.Installed == (loadMode == LoadPluginsMode.InstalledOnly));
+            => PluginManager.ReferencedPlugins.Where(p => loadMode == LoadPluginsMode.All || p.Installed);
 
         public PluginDescriptor GetPluginDescriptorBySystemName(string systemName, LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly)
             => GetPluginDescriptors(loadMode).FirstOrDefault(p => p.SystemName == systemName);

@@ -237,7 +237,7 @@ namespace Nop.Services.Stores
         {
             _stores = configuration.GetSection("Stores").GetChildren().Select(s => new Store
             {
-                Id = int.Parse(s["Id"]), Name = s["Name"], Url = s["Url"], SecureUrl = s["SecureUrl"], SslEnabled = s["SslEnabled"] == "true"
+                Id = int.Parse(s["Id"]), Url = s["Url"], SecureUrl = s["SecureUrl"], SslEnabled = s["SslEnabled"] == "true"
             }).ToList();
         }
 

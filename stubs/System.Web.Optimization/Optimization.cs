@@ -17,8 +17,6 @@ namespace System.Web.Optimization
 
     public class BundleContext
     {
-        public BundleContext(Bundle bundle) { Bundle = bundle; }
-        public Bundle Bundle { get; }
     }
 
     public interface IBundleOrderer
@@ -36,9 +34,8 @@ namespace System.Web.Optimization
     {
         private readonly List<string> _files = new List<string>();
 
-        public Bundle(string virtualPath, string cdnPath = null) { Path = virtualPath; CdnPath = cdnPath; }
+        public Bundle(string virtualPath, string cdnPath = null) { Path = virtualPath; }
         public string Path { get; }
-        public string CdnPath { get; set; }
         public IBundleOrderer Orderer { get; set; } = new PathOrderer();
         public bool EnableFileExtensionReplacements { get; set; } = true;
 
@@ -48,7 +45,7 @@ namespace System.Web.Optimization
             return this;
         }
 
-        public IEnumerable<string> Files => Orderer.OrderFiles(new BundleContext(this), _files.Select(f => new BundleFile(f)))
+        public IEnumerable<string> Files => Orderer.OrderFiles(new BundleContext(), _files.Select(f => new BundleFile(f)))
             .Select(f => f.IncludedVirtualPath)
             .Where(f => !BundleTable.Bundles.IgnoreList.Any(suffix => f.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)));
     }
