@@ -1,6 +1,6 @@
 using System.IO;
 using System.Linq;
-using System.Net;
+using System.Runtime.Caching;
 using System.Text.RegularExpressions;
 using Autofac;
 using DalmeRen.Plugin.CDN;
@@ -113,19 +113,20 @@ namespace Tests
         }
 
         [Fact]
-        public void The_licence_request_fails_here_and_is_caught()
+        public void The_licence_request_fails_here_and_is_caught_and_no_answer_is_kept()
         {
-            using (var site = new Site(installed: true))
+            using (new Site(installed: true))
             {
-                Assert.Equal(HttpStatusCode.OK, site.Client.GetAsync("/").Result.StatusCode);
                 new ValidateStartUp().Execute();
+                Assert.Null(MemoryCache.Default.Get("ZENLAVANLicense"));
             }
         }
 
         [Fact]
         public void The_store_page_serves_what_its_tags_and_picture_links_point_at()
         {
-            using (var site = new Site())
+            using (var site = Site.Configured("Enable", "true", "EnableImages", "true", "DomainNames", "http://localhost",
+                "EnableCss", "true", "CssDomainNames", "http://localhost", "EnableJs", "true", "JsDomainNames", "http://localhost"))
             {
                 var page = site.GetString("/");
                 var links = Regex.Matches(page, "(?:src|href)=\"([^\"]+)\"").Cast<Match>().Select(m => m.Groups[1].Value).Distinct().ToList();

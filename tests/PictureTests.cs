@@ -57,16 +57,18 @@ namespace Tests
         }
 
         [Fact]
-        public void Without_the_cdn_links_are_the_hosts_thumb_urls_in_three_letter_folders_when_set()
+        public void Thumb_links_and_files_go_in_three_letter_folders_when_set()
         {
-            using (var site = Site.Configured("Enable", "true", "DomainNames", "http://localhost/"))
+            using (var site = Site.Configured(ImagesOn))
             {
                 site.Get<ISettingService>().SaveSetting(new MediaSettings { MultipleThumbDirectories = true });
-                var pictures = site.Get<IPictureService>("http://localhost/");
+                var pictures = site.Get<IPictureService>();
                 var picture = pictures.InsertPicture(Sample(site), "image/jpeg", null);
-                Assert.Equal("http://localhost/images/thumbs/000/0000001_100.jpeg", pictures.GetPictureUrl(picture, 100));
-                Assert.True(File.Exists(Thumb(site, Path.Combine("000", "0000001_100.jpeg"))));
-                Assert.True(File.Exists(Thumb(site, Path.Combine("000", Path.GetFileName(new Uri(pictures.GetPictureUrl(picture)).LocalPath)))));
+                var url = pictures.GetPictureUrl(picture, 100);
+                Assert.Equal("http://localhost/images/thumbs/000/0000001_100.jpeg", url);
+                Assert.Equal(File.ReadAllBytes(Thumb(site, Path.Combine("000", "0000001_100.jpeg"))), site.Client.GetByteArrayAsync(url).Result);
+                Assert.Equal("http://localhost/images/thumbs/000/0000001.jpeg", pictures.GetPictureUrl(picture));
+                Assert.True(File.Exists(Thumb(site, Path.Combine("000", "0000001.jpeg"))));
             }
         }
 
