@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Net;
 using DalmeRen.Plugin.CDN.Services;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
@@ -124,7 +125,7 @@ namespace Tests
         {
             ["Nop:AzureBlobStorageConnectionString"] = "UseDevelopmentStorage=true",
             ["Nop:AzureBlobStorageContainerName"] = container,
-            ["Nop:AzureBlobStorageEndPoint"] = "127.0.0.1:10000/devstoreaccount1",
+            ["Nop:AzureBlobStorageEndPoint"] = "http://127.0.0.1:10000/devstoreaccount1/",
         };
 
         [Fact]
@@ -141,10 +142,13 @@ namespace Tests
                 stale.UploadText("stale");
 
                 var picture = pictures.InsertPicture(Sample(site), "image/jpeg", "shoe");
-                Assert.Equal($"https://127.0.0.1:10000/devstoreaccount1/{name}/0000001_shoe_100.jpeg", pictures.GetPictureUrl(picture, 100));
+                var url = pictures.GetPictureUrl(picture, 100);
+                Assert.Equal($"http://127.0.0.1:10000/devstoreaccount1/{name}/0000001_shoe_100.jpeg", url);
                 Assert.False(stale.Exists());
                 var blob = container.GetBlockBlobReference("0000001_shoe_100.jpeg");
                 blob.FetchAttributes();
+                Assert.Equal(blob.Properties.Length, new WebClient().DownloadData(url).Length);
+                Assert.NotEmpty(new WebClient().DownloadData(pictures.GetDefaultPictureUrl(50)));
                 var etag = blob.Properties.ETag;
                 pictures.GetPictureUrl(picture, 100);
                 blob.FetchAttributes();
@@ -154,6 +158,10 @@ namespace Tests
                 pictures = site.Get<IPictureService>();
                 Assert.Equal("https://img.example.com/images/thumbs/0000001_shoe_100.jpeg", pictures.GetPictureUrl(picture, 100));
                 Assert.Equal("https://img.example.com/images/default-image.png", pictures.GetDefaultPictureUrl());
+                site.Post("/Admin/CDN/Configure", "Enable", "true", "EnableImages", "true", "CDNSSLDisable", "true", "DomainNames", "http://img.example.com/");
+                Assert.Equal("http://img.example.com/images/thumbs/0000001_shoe_100.jpeg", site.Get<IPictureService>("http://localhost/").GetPictureUrl(picture, 100));
+                site.Post("/Admin/CDN/Configure", "Enable", "false");
+                Assert.Equal("/images/thumbs/0000001_shoe_100.jpeg", site.Get<IPictureService>("https://localhost/").GetPictureUrl(picture, 100));
             }
         }
 

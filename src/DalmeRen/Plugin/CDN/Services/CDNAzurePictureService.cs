@@ -252,7 +252,7 @@ namespace DalmeRen.Plugin.CDN.Services
             // settings are all on; otherwise they use the delivery domain.
             if (_CDNPluginSettings.Enable && _CDNPluginSettings.EnableImages && _CDNPluginSettings.IsAzureBlobStorageAsAnOrigin)
             {
-                url = "https://" + _nopConfig.AzureBlobStorageEndPoint + "/" + _nopConfig.AzureBlobStorageContainerName + "/" + thumbFileNameFilePath;
+                url = GetThumbUrl(thumbFileNameFilePath);
             }
             else
             {
@@ -367,6 +367,9 @@ namespace DalmeRen.Plugin.CDN.Services
                             if (sourceBitmap == null)
                                 return url;
 
+                            // The bitmap is disposed only after the resized copy is uploaded,
+                            // since the builder reads from it.
+                            using (sourceBitmap)
                             using (var resultPictureOld = new MemoryStream())
                             {
                                 var newSizeOld = CalculateDimensions(sourceBitmap.Size, targetSize);
@@ -382,9 +385,6 @@ namespace DalmeRen.Plugin.CDN.Services
                                 var pictureBinaryOld = resultPictureOld.ToArray();
                                 SaveThumb(thumbFileName, thumbFileNameFilePath, string.Empty, pictureBinaryOld);
                             }
-                            // The bitmap is disposed only after the resized copy is uploaded,
-                            // since the builder reads from it.
-                            sourceBitmap.Dispose();
                         }
 
                     }
@@ -394,7 +394,7 @@ namespace DalmeRen.Plugin.CDN.Services
             url = string.Empty;
             if (_CDNPluginSettings.Enable && _CDNPluginSettings.EnableImages && _CDNPluginSettings.IsAzureBlobStorageAsAnOrigin)
             {
-                url = "https://" + _nopConfig.AzureBlobStorageEndPoint + "/" + _nopConfig.AzureBlobStorageContainerName + "/" + thumbFileNameFilePath;
+                url = GetThumbUrl(thumbFileNameFilePath);
             }
             else
             {
@@ -436,6 +436,9 @@ namespace DalmeRen.Plugin.CDN.Services
                 if (!cDNSSLDisable)
                 {
                     var originalDomainNames = _CDNPluginSettings.DomainNames;
+                    // As on an insecure connection, no domains configured leaves an empty string.
+                    if (string.IsNullOrWhiteSpace(originalDomainNames))
+                        return storeLocation;
                     var domainNames = new List<string>();
                     // DomainNames is a comma-separated list; each entry must be an absolute URI or
                     // the Uri constructor throws.
@@ -464,7 +467,8 @@ namespace DalmeRen.Plugin.CDN.Services
                 {
                     domainNames = originalDomainNames.Split(',').ToList<string>();
                     var uriOrginal = new Uri(domainNames.ElementAt(random.Next(domainNames.Count)));
-                    storeLocation = "https://" + uriOrginal.Authority;
+                    // With CDN SSL disabled the CDN serves plain links only.
+                    storeLocation = (cDNSSLDisable ? "http://" : "https://") + uriOrginal.Authority;
                 }
             }
 
