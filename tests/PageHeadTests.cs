@@ -77,6 +77,12 @@ namespace Tests
                 Assert.Equal(new[] { "//css.example.com/css/reset.css", "//css.example.com/css/styles.css" }, Sources(site.GetString("/"), "href").Where(s => s.EndsWith(".css")));
                 site.Post("/Admin/CDN/Configure", "Enable", "true", "EnableCss", "false", "CssDomainNames", "http://css.example.com/");
                 Assert.Equal(new[] { "/css/reset.css", "/css/styles.css" }, Sources(site.GetString("/"), "href").Where(s => s.EndsWith(".css")));
+
+                var (builder, url) = Builder(site);
+                builder.AddCssFileParts(ResourceLocation.Head, "~/css/styles.css", null);
+                builder.AddCssFileParts(ResourceLocation.Footer, "~/css/print.css", null);
+                Assert.Equal(new[] { "/css/styles.css" }, Sources(builder.GenerateCssFiles(url, ResourceLocation.Head), "href"));
+                Assert.Equal(new[] { "/css/print.css" }, Sources(builder.GenerateCssFiles(url, ResourceLocation.Footer), "href"));
             }
         }
 
@@ -121,7 +127,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Appended_parts_come_first_in_reverse_empty_parts_are_ignored_and_a_part_added_twice_stays_twice()
+        public void Appended_parts_come_first_in_reverse_empty_parts_are_ignored_and_a_part_added_twice_renders_once()
         {
             using (var site = Site.Configured())
             {
@@ -131,7 +137,7 @@ namespace Tests
                 builder.AppendScriptParts(ResourceLocation.Footer, "~/js/c.js", null, false, false);
                 builder.AddScriptParts(ResourceLocation.Footer, "", null, false, false);
                 builder.AddScriptParts(ResourceLocation.Footer, "~/js/a.js", null, false, false);
-                Assert.Equal(new[] { "/js/c.js", "/js/b.js", "/js/a.js", "/js/a.js" }, Sources(builder.GenerateScripts(url, ResourceLocation.Footer, false)));
+                Assert.Equal(new[] { "/js/c.js", "/js/b.js", "/js/a.js" }, Sources(builder.GenerateScripts(url, ResourceLocation.Footer, false)));
                 Assert.Equal(new[] { "/js/c.js", "/js/b.js", "/js/a.js" }, Sources(builder.GenerateScriptss(url, ResourceLocation.Footer, false)));
             }
         }
@@ -151,8 +157,15 @@ namespace Tests
                     tags[i] = builder.GenerateScriptss(url, ResourceLocation.Footer, true);
                 }
                 Assert.Equal(tags[0], tags[1]);
-                var path = Regex.Match(tags[0], "src=\"//js.example.com(Document[^?\"]+)\\?v=").Groups[1].Value;
+                var path = "~" + Regex.Match(tags[0], "src=\"//js.example.com(/Document[^?\"]+)\\?v=").Groups[1].Value;
                 Assert.Equal(files, BundleTable.Bundles.GetBundleFor(path).Files);
+
+                var (both, bothUrl) = Builder(site);
+                both.AddScriptParts(ResourceLocation.Head, "~/js/jquery.js", null, false, false);
+                both.AddScriptParts(ResourceLocation.Footer, "~/js/cart.js", null, false, false);
+                both.GenerateScriptss(bothUrl, ResourceLocation.Head, true);
+                var footer = Regex.Match(both.GenerateScriptss(bothUrl, ResourceLocation.Footer, true), "src=\"//js.example.com(/Document[^?\"]+)").Groups[1].Value;
+                Assert.Equal(new[] { "~/js/cart.js" }, BundleTable.Bundles.GetBundleFor("~" + footer).Files);
 
                 site.Post("/Admin/CDN/Configure", "Enable", "false");
                 var (local, localUrl) = Builder(site);

@@ -153,7 +153,7 @@ namespace DalmeRen.Plugin.CDN
                 {
                     // Any failure is logged and returns null. In C#, null concatenated with a path
                     // yields just the path, so references fall back to root-relative URLs.
-                    _logger.Error(ex.Message, ex.InnerException);
+                    _logger.Error(ex.Message, ex);
                     return null;
                 }
             });
@@ -215,7 +215,7 @@ namespace DalmeRen.Plugin.CDN
                 }
                 catch (Exception ex)
                 {
-                    _logger.Error(ex.Message, ex.InnerException);
+                    _logger.Error(ex.Message, ex);
                     return null;
                 }
             });
@@ -297,7 +297,7 @@ namespace DalmeRen.Plugin.CDN
                 {
                     if (virtualPaths.Length != 0)
                     {
-                        string bundleVirtualPath = this.CSSBundleVirtualPath("Document", "/Defaults.cshtml", virtualPaths);
+                        string bundleVirtualPath = this.CSSBundleVirtualPath("~/Document", "/Defaults.cshtml", virtualPaths);
                         CDNJSDomainName();
 
                         lock (s_lock)
@@ -328,7 +328,7 @@ namespace DalmeRen.Plugin.CDN
                 {
                     if (virtualPaths.Length != 0)
                     {
-                        var bundleVirtualPath = this.CSSBundleVirtualPath("Document", "/Defaults.cshtml", virtualPaths);
+                        var bundleVirtualPath = this.CSSBundleVirtualPath("~/Document", "/Defaults.cshtml", virtualPaths);
 
                         lock (s_lock)
                         {
@@ -521,7 +521,7 @@ namespace DalmeRen.Plugin.CDN
 
         private string CSSBundleVirtualPath(string virtualPath, string cacheKeyPrefix, string[] files)
         {
-            return _cacheManager.Get("cdn.bundle.virtualpath", () =>
+            return _cacheManager.Get("cdn.bundle.virtualpath." + string.Join(", ", files), () =>
             {
                 if (files == null || files.Length == 0)
                 {
@@ -546,7 +546,7 @@ namespace DalmeRen.Plugin.CDN
 
                 result = SeoExtensions.GetSeName(result);
 
-                // The caller's virtualPath is the prefix, so "Document" plus the token forms the
+                // The caller's virtualPath is the prefix, so "~/Document" plus the token forms the
                 // bundle path.
                 var str = new StringBuilder(virtualPath);
                 str.Append(result);
@@ -595,7 +595,7 @@ namespace DalmeRen.Plugin.CDN
 
         public override string GenerateCssFiles(IUrlHelper urlHelper, ResourceLocation location, bool? bundleFiles = null)
         {
-            return _cacheManager.Get(ModelCacheEventConsumer.GenerateCSS_ALL_KEY, () =>
+            return _cacheManager.Get(ModelCacheEventConsumer.GenerateCSS_ALL_KEY + "." + location, () =>
             {
                 string[] virtualPaths;
                 string[] referencePaths;
@@ -852,13 +852,20 @@ namespace DalmeRen.Plugin.CDN
 
             public bool Equals(ScriptFileEntry other)
             {
-                // Equality is by reference and GetHashCode is not overridden. Distinct over these
-                // entries drops only the same instance added twice, so two entries with the same
-                // path both remain.
-                return ReferenceEquals(this, other);
+                // Entries with the same path are equal, so Distinct keeps a path added twice once.
+                return other != null && GetPart().Equals(other.GetPart());
             }
 
             #endregion Methods
+
+            #region Misc
+
+            public override int GetHashCode()
+            {
+                return GetPart()?.GetHashCode() ?? 0;
+            }
+
+            #endregion Misc
         }
         #endregion Nested classes
     }
