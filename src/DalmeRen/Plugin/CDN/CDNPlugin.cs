@@ -75,8 +75,7 @@ namespace DalmeRen.Plugin.CDN
         /// </summary>
         public override void Uninstall()
         {  //locales     
-            // Keys "Plugins.CDN" itself is not deleted here although Install adds it, so that
-            // label survives an uninstall.
+            this.DeletePluginLocaleResource("Plugins.CDN");
             this.DeletePluginLocaleResource("Plugins.CDN.6");
             this.DeletePluginLocaleResource("Plugins.CDN.5");
             this.DeletePluginLocaleResource("Plugins.Cyverex.CDNPlugin");

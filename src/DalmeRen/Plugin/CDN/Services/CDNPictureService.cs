@@ -261,6 +261,7 @@ namespace DalmeRen.Plugin.CDN.Services
                             return imageUrl;
                         }
 
+                        using (image)
                         using (var ms = new MemoryStream())
                         {
                             var newSize = CalculateDimensions(image.Size, targetSize, ResizeType.LongestSide);
@@ -276,8 +277,6 @@ namespace DalmeRen.Plugin.CDN.Services
 
                             SaveThumb(thumbFileName, url, string.Empty, pictureBinaryResized);
                         }
-
-                        image.Dispose();
                     }
                 }
             }
@@ -387,7 +386,7 @@ namespace DalmeRen.Plugin.CDN.Services
             }
             catch (Exception ex)
             {
-                _logger.Error(ex.Message, ex.InnerException);
+                _logger.Error(ex.Message, ex);
                 storeUrl = null;
             }
 
